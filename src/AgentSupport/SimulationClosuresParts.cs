@@ -1,0 +1,46 @@
+namespace AgentSupport {
+    using Torvatia.Aivika;
+    using System.Collections.Generic;
+    using System;
+    using Microsoft.FSharp.Core;
+    using M = Microsoft.FSharp.Collections.MapModule;
+    using Queue = Torvatia.Aivika.PriorityQueue<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>>;
+    using UnitCont = Torvatia.Aivika.Dynamics<System.Tuple<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.FSharpFunc<System.Exception, Microsoft.FSharp.Core.Unit>>>;
+
+    /// <summary>
+    /// The halves of the partial closures in SimulationClosures.cs that it leaves out.
+    /// </summary>
+    static partial class SimulationClosures {
+
+        internal partial class EnvEntryRemover {
+
+            public override Unit Invoke(Unit unitVar) {
+                RemoveEnvEntry(this.Environment, this.EntryKey, null);
+                return null;
+            }
+        }
+
+        internal partial class EnvTimedDispatch {
+
+            /// <summary>
+            /// On the run's first dispatch, makes its queue, with the specs' start time as the last
+            /// processed time, and registers its removal for the run's end; then queues the
+            /// continuation at the time evaluated now.
+            /// </summary>
+            public override Unit Invoke(Parameters ps) {
+                long runId = ps.qa.Id;
+                Queue queue;
+                if (M.ContainsKey(runId, this.Environment.dict.contents)) {
+                    queue = M.Find(runId, this.Environment.dict.contents).Item3;
+                }
+                else {
+                    queue = new Queue();
+                    AddTimedEntry(this.Environment, runId, queue, ps.qb.StartTime, null);
+                    ps.qa.Finalizers.Add(new EnvEntryRemover(this.Environment, runId));
+                }
+                queue.Enqueue(this.TimeDynamics.Fun.Invoke(ps), this.Continuation);
+                return null;
+            }
+        }
+    }
+}
