@@ -42,5 +42,29 @@ namespace AgentSupport {
                 return null;
             }
         }
+
+        internal partial class ProcessPeekContinuation {
+
+            internal ProcessPeekContinuation(Process process, Dynamics<Tuple<FSharpFunc<bool, Unit>, FSharpFunc<Exception, Unit>>> continuation) {
+                this.@this = process;
+                this.Continuation = continuation;
+            }
+        }
+
+        internal partial class ProcessPushContinuation {
+
+            internal ProcessPushContinuation(Process process, UnitCont continuation) {
+                this.@this = process;
+                this.Continuation = continuation;
+            }
+        }
+
+        internal partial class ProcessPopContinuation {
+
+            internal ProcessPopContinuation(Process process, UnitCont continuation) {
+                this.@this = process;
+                this.Continuation = continuation;
+            }
+        }
     }
 }
