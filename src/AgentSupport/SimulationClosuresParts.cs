@@ -66,5 +66,65 @@ namespace AgentSupport {
                 this.Continuation = continuation;
             }
         }
+
+        internal partial class ResourceCountRequest {
+
+            internal ResourceCountRequest(Resource resource, int number, Dynamics<Tuple<FSharpFunc<int, Unit>, FSharpFunc<Exception, Unit>>> continuation) {
+                this.@this = resource;
+                this.number = number;
+                this.Continuation = continuation;
+            }
+        }
+
+        internal partial class ResourceAcquireContinuation {
+
+            internal ResourceAcquireContinuation(Resource resource, UnitCont continuation) {
+                this.@this = resource;
+                this.Continuation = continuation;
+            }
+        }
+
+        internal partial class ResourceRequestClosure {
+
+            internal ResourceRequestClosure(Resource resource, int number, UnitCont continuation) {
+                this.@this = resource;
+                this.number = number;
+                this.Continuation = continuation;
+            }
+
+            /// <summary>
+            /// Takes a unit and goes on, or, with none free, waits in the run's list until a release
+            /// hands it one. The run's first request reserves its unit and registers the removal of
+            /// the run's entries for the run's end.
+            /// </summary>
+            public override Unit Invoke(Parameters ps) {
+                Resource resource = this.@this;
+                long runId = ps.qa.Id;
+                if (!M.ContainsKey(runId, resource.dict.contents)) {
+                    ReserveResourceUnit(resource, this.number, runId, null);
+                    MarkResourceFinalized(resource, runId, null);
+                    ps.qa.Finalizers.Add(FSharpFunc<Unit, Unit>.FromConverter(_ => { RemoveResourceEntries(resource, runId, null); return null; }));
+                }
+                else {
+                    FSharpRef<int> count = M.Find(runId, resource.dict.contents);
+                    if (count.contents > 0) {
+                        count.contents = count.contents - 1;
+                    }
+                    else {
+                        LinkedList<Dynamics<FSharpFunc<Unit, Unit>>> waiting;
+                        if (M.ContainsKey(runId, resource.dictQueues.contents)) {
+                            waiting = M.Find(runId, resource.dictQueues.contents);
+                        }
+                        else {
+                            waiting = new LinkedList<Dynamics<FSharpFunc<Unit, Unit>>>();
+                            SetResourceQueue(resource, runId, waiting, null);
+                        }
+                        waiting.AddLast(DynamicsModule.UnzipFst(this.Continuation));
+                        return null;
+                    }
+                }
+                return this.Continuation.Fun.Invoke(ps).Item1.Invoke(null);
+            }
+        }
     }
 }
