@@ -161,8 +161,14 @@ namespace AgentSupport {
                         // The depth is raised before the call so that any re-entry from inside the
                         // call is caught by the check above.
                         callDepth.contents = (callDepth.contents + 1);
-                        this.@this.call(run, specs, lastTime, time, queue);
-                        callDepth.contents = (callDepth.contents - 1);
+                        // The depth is lowered even when an event throws, so that a later call
+                        // for this run still processes its events.
+                        try {
+                            this.@this.call(run, specs, lastTime, time, queue);
+                        }
+                        finally {
+                            callDepth.contents = (callDepth.contents - 1);
+                        }
                         return null;
                     }
                     else {

@@ -67,5 +67,24 @@ namespace Simulation.Tests
             Assert.Equal("The event is earlier than the last processed time", e.Message);
             Assert.Equal(new[] { "a@2" }, log);
         }
+
+        [Fact]
+        public void AfterACaughtThrowInAnEventLaterEventsStillRun()
+        {
+            var env = new Env();
+            var log = new List<string>();
+            DynamicsModule.Run(Dyn(ps =>
+            {
+                Event(env, ps, 1, log, "a", p => throw new InvalidOperationException("boom"));
+                Event(env, ps, 2, log, "b");
+                return Dyn<Unit>(p =>
+                {
+                    try { env.Run.Fun.Invoke(p); }
+                    catch (InvalidOperationException e) { log.Add(e.Message); }
+                    return null;
+                });
+            }), new Specs(0, 3, 1));
+            Assert.Equal(new[] { "a@1", "boom", "b@2" }, log);
+        }
     }
 }
