@@ -20,9 +20,13 @@ namespace AgentSupport {
             Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Core.FSharpOption<double>> lastTime = new Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Core.FSharpOption<double>>(Microsoft.FSharp.Core.FSharpOption<double>.Some(startTime));
             System.Tuple<Microsoft.FSharp.Core.FSharpRef<int>, Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Core.FSharpOption<double>>, Torvatia.Aivika.PriorityQueue<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>>> entry = new System.Tuple<Microsoft.FSharp.Core.FSharpRef<int>, Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Core.FSharpOption<double>>, Torvatia.Aivika.PriorityQueue<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>>>(callDepth, lastTime, queue);
             // The map is immutable, so the new map must be written back into the shared ref.
+            // Runs on other threads swap the same ref, so each helper here reads and writes it
+            // under the ref's lock; otherwise one run's entry could be lost.
             // FSharpMap.Add replaces any existing entry for the same runId, so re-registering a
             // run resets its depth and last time.
-            dictRef.contents = env.dict.contents.Add(runId, entry);
+            lock (dictRef) {
+                dictRef.contents = env.dict.contents.Add(runId, entry);
+            }
         }
         
         /// <summary>
@@ -30,7 +34,9 @@ namespace AgentSupport {
         /// map unchanged.
         /// </summary>
         internal static void RemoveEnvEntry(Torvatia.Aivika.Env env, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
-            env.dict.contents = env.dict.contents.Remove(runId);
+            lock (env.dict) {
+                env.dict.contents = env.dict.contents.Remove(runId);
+            }
         }
         
         /// <summary>
@@ -42,7 +48,9 @@ namespace AgentSupport {
             // The stored count is the number of free units after that first unit was taken. For
             // example, a capacity of 3 is stored as 2.
             Microsoft.FSharp.Core.FSharpRef<int> count = new Microsoft.FSharp.Core.FSharpRef<int>(number - 1);
-            dictRef.contents = resource.dict.contents.Add(runId, count);
+            lock (dictRef) {
+                dictRef.contents = resource.dict.contents.Add(runId, count);
+            }
         }
         
         /// <summary>
@@ -51,7 +59,9 @@ namespace AgentSupport {
         /// </summary>
         internal static void SetResourceQueue(Torvatia.Aivika.Resource @this, long runId, LinkedList<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>> queue, Microsoft.FSharp.Core.Unit unitVar0) {
             Torvatia.Aivika.Resource resource = @this;
-            resource.dictQueues.contents = resource.dictQueues.contents.Add(runId, queue);
+            lock (resource.dictQueues) {
+                resource.dictQueues.contents = resource.dictQueues.contents.Add(runId, queue);
+            }
         }
         
         /// <summary>
@@ -59,7 +69,9 @@ namespace AgentSupport {
         /// </summary>
         internal static void MarkProcessFinalized(Torvatia.Aivika.Process @this, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             Torvatia.Aivika.Process process = @this;
-            process.dictFin.contents = process.dictFin.contents.Add(runId, null);
+            lock (process.dictFin) {
+                process.dictFin.contents = process.dictFin.contents.Add(runId, null);
+            }
         }
         
         /// <summary>
@@ -68,18 +80,26 @@ namespace AgentSupport {
         /// </summary>
         internal static void RemoveProcessEntries(Torvatia.Aivika.Process @this, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             Torvatia.Aivika.Process process = @this;
-            process.dict.contents = process.dict.contents.Remove(runId);
-            process.dictFin.contents = process.dictFin.contents.Remove(runId);
+            lock (process.dict) {
+                process.dict.contents = process.dict.contents.Remove(runId);
+            }
+            lock (process.dictFin) {
+                process.dictFin.contents = process.dictFin.contents.Remove(runId);
+            }
         }
         
         internal static void SetProcessEntry(Torvatia.Aivika.Process @this, long runId, Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Core.FSharpOption<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>>> entry, Microsoft.FSharp.Core.Unit unitVar0) {
             Torvatia.Aivika.Process process = @this;
-            process.dict.contents = process.dict.contents.Add(runId, entry);
+            lock (process.dict) {
+                process.dict.contents = process.dict.contents.Add(runId, entry);
+            }
         }
         
         internal static void MarkResourceFinalized(Torvatia.Aivika.Resource @this, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             Torvatia.Aivika.Resource resource = @this;
-            resource.dictFin.contents = resource.dictFin.contents.Add(runId, null);
+            lock (resource.dictFin) {
+                resource.dictFin.contents = resource.dictFin.contents.Add(runId, null);
+            }
         }
         
         /// <summary>
@@ -88,20 +108,32 @@ namespace AgentSupport {
         /// </summary>
         internal static void RemoveResourceEntries(Torvatia.Aivika.Resource @this, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             Torvatia.Aivika.Resource resource = @this;
-            resource.dict.contents = resource.dict.contents.Remove(runId);
-            resource.dictQueues.contents = resource.dictQueues.contents.Remove(runId);
-            resource.dictFin.contents = resource.dictFin.contents.Remove(runId);
+            lock (resource.dict) {
+                resource.dict.contents = resource.dict.contents.Remove(runId);
+            }
+            lock (resource.dictQueues) {
+                resource.dictQueues.contents = resource.dictQueues.contents.Remove(runId);
+            }
+            lock (resource.dictFin) {
+                resource.dictFin.contents = resource.dictFin.contents.Remove(runId);
+            }
         }
 
         internal static void MarkVarFinalized<T>(Torvatia.Aivika.Var<T> @this, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             Torvatia.Aivika.Var<T> variable = @this;
-            variable.dictFin.contents = variable.dictFin.contents.Add(runId, null);
+            lock (variable.dictFin) {
+                variable.dictFin.contents = variable.dictFin.contents.Add(runId, null);
+            }
         }
 
         internal static void RemoveVarEntries<T>(Torvatia.Aivika.Var<T> @this, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             Torvatia.Aivika.Var<T> variable = @this;
-            variable.dict.contents = variable.dict.contents.Remove(runId);
-            variable.dictFin.contents = variable.dictFin.contents.Remove(runId);
+            lock (variable.dict) {
+                variable.dict.contents = variable.dict.contents.Remove(runId);
+            }
+            lock (variable.dictFin) {
+                variable.dictFin.contents = variable.dictFin.contents.Remove(runId);
+            }
         }
         
         /// <summary>
@@ -111,18 +143,26 @@ namespace AgentSupport {
         /// </summary>
         internal static void SetVarHistory<T>(Torvatia.Aivika.Var<T> @this, long runId, System.Tuple<List<double>, List<T>> history, Microsoft.FSharp.Core.Unit unitVar0) {
             Torvatia.Aivika.Var<T> variable = @this;
-            variable.dict.contents = variable.dict.contents.Add(runId, history);
+            lock (variable.dict) {
+                variable.dict.contents = variable.dict.contents.Add(runId, history);
+            }
         }
         
         internal static void MarkMemorylessVarFinalized<T>(Torvatia.Aivika.MemorylessVar<T> @this, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             Torvatia.Aivika.MemorylessVar<T> variable = @this;
-            variable.dictFin.contents = variable.dictFin.contents.Add(runId, null);
+            lock (variable.dictFin) {
+                variable.dictFin.contents = variable.dictFin.contents.Add(runId, null);
+            }
         }
         
         internal static void RemoveMemorylessVarEntries<T>(Torvatia.Aivika.MemorylessVar<T> @this, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             Torvatia.Aivika.MemorylessVar<T> variable = @this;
-            variable.dict.contents = variable.dict.contents.Remove(runId);
-            variable.dictFin.contents = variable.dictFin.contents.Remove(runId);
+            lock (variable.dict) {
+                variable.dict.contents = variable.dict.contents.Remove(runId);
+            }
+            lock (variable.dictFin) {
+                variable.dictFin.contents = variable.dictFin.contents.Remove(runId);
+            }
         }
         
         /// <summary>
@@ -131,7 +171,9 @@ namespace AgentSupport {
         /// </summary>
         internal static void SetMemorylessVarValue<T>(Torvatia.Aivika.MemorylessVar<T> @this, long runId, Microsoft.FSharp.Core.FSharpRef<System.Tuple<double, T>> value, Microsoft.FSharp.Core.Unit unitVar0) {
             Torvatia.Aivika.MemorylessVar<T> variable = @this;
-            variable.dict.contents = variable.dict.contents.Add(runId, value);
+            lock (variable.dict) {
+                variable.dict.contents = variable.dict.contents.Add(runId, value);
+            }
         }
         
         /// <summary>
