@@ -187,9 +187,9 @@ namespace AgentSupport {
             public Torvatia.Aivika.Env @this;
             
             public override Microsoft.FSharp.Core.Unit Invoke(Torvatia.Aivika.Parameters ps) {
-                Torvatia.Aivika.Run run = ps.qa;
-                Torvatia.Aivika.Specs specs = ps.qb;
-                double time = ps.qc;
+                Torvatia.Aivika.Run run = ps.Run;
+                Torvatia.Aivika.Specs specs = ps.Specs;
+                double time = ps.Time;
                 long runId = run.Id;
                 // If the run has no registered entry, nothing is done and unit is returned.
                 if (M.ContainsKey<long, System.Tuple<Microsoft.FSharp.Core.FSharpRef<int>, Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Core.FSharpOption<double>>, Torvatia.Aivika.PriorityQueue<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>>>>(runId, this.@this.dict.contents)) {
@@ -265,7 +265,7 @@ namespace AgentSupport {
             /// false when it has none.
             /// </summary>
             public override Microsoft.FSharp.Core.Unit Invoke(Torvatia.Aivika.Parameters ps) {
-                Torvatia.Aivika.Run run = ps.qa;
+                Torvatia.Aivika.Run run = ps.Run;
                 // peek returns an F# option, whose None is represented as null.
                 bool hasPending = (this.@this.peek(run) != null);
                 System.Tuple<Microsoft.FSharp.Core.FSharpFunc<bool, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.FSharpFunc<System.Exception, Microsoft.FSharp.Core.Unit>> cont = this.Continuation.Fun.Invoke(ps);
@@ -298,7 +298,7 @@ namespace AgentSupport {
             /// something pops it.
             /// </summary>
             public override Microsoft.FSharp.Core.Unit Invoke(Torvatia.Aivika.Parameters ps) {
-                this.@this.push(ps.qa, Torvatia.Aivika.DynamicsModule.UnzipFst<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.FSharpFunc<System.Exception, Microsoft.FSharp.Core.Unit>>(this.Continuation));
+                this.@this.push(ps.Run, Torvatia.Aivika.DynamicsModule.UnzipFst<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.FSharpFunc<System.Exception, Microsoft.FSharp.Core.Unit>>(this.Continuation));
                 return null;
             }
         }
@@ -326,7 +326,7 @@ namespace AgentSupport {
             /// Resumes a suspended process if there is one, without blocking the caller.
             /// </summary>
             public override Microsoft.FSharp.Core.Unit Invoke(Torvatia.Aivika.Parameters ps) {
-                Torvatia.Aivika.Run run = ps.qa;
+                Torvatia.Aivika.Run run = ps.Run;
                 Microsoft.FSharp.Core.FSharpOption<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>> popped = this.@this.pop(run);
                 System.Tuple<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.FSharpFunc<System.Exception, Microsoft.FSharp.Core.Unit>> cont;
                 // There was nothing to resume, so the caller continues immediately.
@@ -576,7 +576,7 @@ namespace AgentSupport {
             /// for it yet.
             /// </summary>
             public override Microsoft.FSharp.Core.Unit Invoke(Torvatia.Aivika.Parameters ps) {
-                Torvatia.Aivika.Run run = ps.qa;
+                Torvatia.Aivika.Run run = ps.Run;
                 long runId = run.Id;
                 Microsoft.FSharp.Core.FSharpRef<int> count;
                 System.Tuple<Microsoft.FSharp.Core.FSharpFunc<int, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.FSharpFunc<System.Exception, Microsoft.FSharp.Core.Unit>> cont;
@@ -646,7 +646,7 @@ namespace AgentSupport {
             /// straight to it instead of staying free.
             /// </summary>
             public override Microsoft.FSharp.Core.Unit Invoke(Torvatia.Aivika.Parameters ps) {
-                Torvatia.Aivika.Run run = ps.qa;
+                Torvatia.Aivika.Run run = ps.Run;
                 Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Core.FSharpOption<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>>> next = new Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Core.FSharpOption<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>>>(null);
                 long runId = run.Id;
                 Microsoft.FSharp.Core.FSharpRef<int> count;
@@ -713,7 +713,7 @@ namespace AgentSupport {
             public Torvatia.Aivika.Var<T> @this;
             
             public override T Invoke(Torvatia.Aivika.Parameters ps) {
-                double time = ps.qc;
+                double time = ps.Time;
                 Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.Unit> init = this.@this.me;
                 // Evaluating me first makes sure the per-run history exists before find is called.
                 init.Fun.Invoke(ps);
@@ -771,7 +771,7 @@ namespace AgentSupport {
             }
             
             public override Microsoft.FSharp.Core.Unit Invoke(Torvatia.Aivika.Parameters ps) {
-                double time = ps.qc;
+                double time = ps.Time;
                 Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.Unit> init = this.Variable.me;
                 init.Fun.Invoke(ps);
                 System.Tuple<System.Collections.Generic.List<double>, System.Collections.Generic.List<T0>> history = this.Variable.find(ps);
@@ -822,7 +822,7 @@ namespace AgentSupport {
             public Torvatia.Aivika.MemorylessVar<T> @this;
             
             public override T Invoke(Torvatia.Aivika.Parameters ps) {
-                double time = ps.qc;
+                double time = ps.Time;
                 Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.Unit> init = this.@this.me;
                 init.Fun.Invoke(ps);
                 Microsoft.FSharp.Core.FSharpRef<System.Tuple<double, T>> cell = this.@this.find(ps);
@@ -864,7 +864,7 @@ namespace AgentSupport {
             }
             
             public override Microsoft.FSharp.Core.Unit Invoke(Torvatia.Aivika.Parameters ps) {
-                double time = ps.qc;
+                double time = ps.Time;
                 Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.Unit> init = this.Variable.me;
                 init.Fun.Invoke(ps);
                 Microsoft.FSharp.Core.FSharpRef<System.Tuple<double, T0>> cell = this.Variable.find(ps);

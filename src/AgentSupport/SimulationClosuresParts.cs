@@ -28,15 +28,15 @@ namespace AgentSupport {
             /// continuation at the time evaluated now.
             /// </summary>
             public override Unit Invoke(Parameters ps) {
-                long runId = ps.qa.Id;
+                long runId = ps.Run.Id;
                 Queue queue;
                 if (M.ContainsKey(runId, this.Environment.dict.contents)) {
                     queue = M.Find(runId, this.Environment.dict.contents).Item3;
                 }
                 else {
                     queue = new Queue();
-                    AddTimedEntry(this.Environment, runId, queue, ps.qb.StartTime, null);
-                    ps.qa.Finalizers.Add(new EnvEntryRemover(this.Environment, runId));
+                    AddTimedEntry(this.Environment, runId, queue, ps.Specs.StartTime, null);
+                    ps.Run.Finalizers.Add(new EnvEntryRemover(this.Environment, runId));
                 }
                 queue.Enqueue(this.TimeDynamics.Fun.Invoke(ps), this.Continuation);
                 return null;
@@ -99,11 +99,11 @@ namespace AgentSupport {
             /// </summary>
             public override Unit Invoke(Parameters ps) {
                 Resource resource = this.@this;
-                long runId = ps.qa.Id;
+                long runId = ps.Run.Id;
                 if (!M.ContainsKey(runId, resource.dict.contents)) {
                     ReserveResourceUnit(resource, this.number, runId, null);
                     MarkResourceFinalized(resource, runId, null);
-                    ps.qa.Finalizers.Add(FSharpFunc<Unit, Unit>.FromConverter(_ => { RemoveResourceEntries(resource, runId, null); return null; }));
+                    ps.Run.Finalizers.Add(FSharpFunc<Unit, Unit>.FromConverter(_ => { RemoveResourceEntries(resource, runId, null); return null; }));
                 }
                 else {
                     FSharpRef<int> count = M.Find(runId, resource.dict.contents);

@@ -33,7 +33,7 @@ namespace Simulation.Tests
             var ids = new List<long>();
             var model = Dyn(ps =>
             {
-                ids.Add(ps.qa.Id);
+                ids.Add(ps.Run.Id);
                 return Dyn(p => Tuple.Create(SD.Time.Fun.Invoke(p), SD.StartTime.Fun.Invoke(p), SD.StopTime.Fun.Invoke(p), SD.DT.Fun.Invoke(p)));
             });
             var points = DynamicsModule.Run(model, new Specs(0, 2, 0.5));

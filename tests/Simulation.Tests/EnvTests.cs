@@ -16,7 +16,7 @@ namespace Simulation.Tests
         {
             env.DispatchD(SD.Eta(time), Dyn(p => Fn<Unit, Unit>(_ =>
             {
-                log.Add(label + "@" + p.qc);
+                log.Add(label + "@" + p.Time);
                 more?.Invoke(p);
                 return null;
             }))).Fun.Invoke(ps);
@@ -38,7 +38,7 @@ namespace Simulation.Tests
             var log = new List<string>();
             RunModel(env, ps => Event(env, ps, 1, log, "a", p =>
             {
-                Event(env, p, p.qc, log, "b");
+                Event(env, p, p.Time, log, "b");
                 env.Run.Fun.Invoke(p);
                 log.Add("a-end");
             }), new Specs(0, 2, 1), log);

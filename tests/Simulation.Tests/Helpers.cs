@@ -65,7 +65,7 @@ namespace Simulation.Tests
                 start(ps);
                 return DynamicsWorkflow.dynamics.Bind(env.Run, Fn<Unit, Dynamics<Unit>>(_ => Dyn<Unit>(p =>
                 {
-                    log?.Add("p@" + p.qc);
+                    log?.Add("p@" + p.Time);
                     return null;
                 })));
             }), specs);

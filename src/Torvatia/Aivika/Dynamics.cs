@@ -34,19 +34,19 @@ namespace Torvatia.Aivika
     }
 
     /// <summary>
-    /// The point at which a Dynamics is evaluated: the run (qa), its specs (qb) and the time (qc).
+    /// The point at which a Dynamics is evaluated: its run, the run's specs and the time.
     /// </summary>
     public class Parameters
     {
-        public readonly Run qa;
-        public readonly Specs qb;
-        public readonly double qc;
+        public readonly Run Run;
+        public readonly Specs Specs;
+        public readonly double Time;
 
         public Parameters(Run run, Specs specs, double time)
         {
-            this.qa = run;
-            this.qb = specs;
-            this.qc = time;
+            this.Run = run;
+            this.Specs = specs;
+            this.Time = time;
         }
     }
 

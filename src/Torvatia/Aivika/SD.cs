@@ -41,7 +41,7 @@ namespace Torvatia.Aivika
         {
             public override double Invoke(Parameters ps)
             {
-                return ps.qb.StartTime;
+                return ps.Specs.StartTime;
             }
         }
 
@@ -49,7 +49,7 @@ namespace Torvatia.Aivika
         {
             public override double Invoke(Parameters ps)
             {
-                return ps.qb.StopTime;
+                return ps.Specs.StopTime;
             }
         }
 
@@ -57,7 +57,7 @@ namespace Torvatia.Aivika
         {
             public override double Invoke(Parameters ps)
             {
-                return ps.qb.DT;
+                return ps.Specs.DT;
             }
         }
 
@@ -65,7 +65,7 @@ namespace Torvatia.Aivika
         {
             public override double Invoke(Parameters ps)
             {
-                return ps.qc;
+                return ps.Time;
             }
         }
     }

@@ -31,12 +31,12 @@ namespace Torvatia.Aivika
             this.value = new Dynamics<T>(new SimulationClosures.VarValueLookup<T> { @this = this });
             this.me = new Dynamics<Unit>(FSharpFunc<Parameters, Unit>.FromConverter(ps =>
             {
-                long runId = ps.qa.Id;
+                long runId = ps.Run.Id;
                 if (!this.dict.contents.ContainsKey(runId))
                 {
-                    SimulationClosures.SetVarHistory<T>(this, runId, new Tuple<List<double>, List<T>>(new List<double> { ps.qb.StartTime }, new List<T> { init }), null);
+                    SimulationClosures.SetVarHistory<T>(this, runId, new Tuple<List<double>, List<T>>(new List<double> { ps.Specs.StartTime }, new List<T> { init }), null);
                     SimulationClosures.MarkVarFinalized<T>(this, runId, null);
-                    ps.qa.Finalizers.Add(FSharpFunc<Unit, Unit>.FromConverter(_ => { SimulationClosures.RemoveVarEntries<T>(this, runId, null); return null; }));
+                    ps.Run.Finalizers.Add(FSharpFunc<Unit, Unit>.FromConverter(_ => { SimulationClosures.RemoveVarEntries<T>(this, runId, null); return null; }));
                 }
                 return null;
             }));
@@ -44,7 +44,7 @@ namespace Torvatia.Aivika
 
         internal Tuple<List<double>, List<T>> find(Parameters ps)
         {
-            return this.dict.contents[ps.qa.Id];
+            return this.dict.contents[ps.Run.Id];
         }
 
         public Dynamics<T> Value
@@ -76,12 +76,12 @@ namespace Torvatia.Aivika
         {
             this.me = new Dynamics<Unit>(FSharpFunc<Parameters, Unit>.FromConverter(ps =>
             {
-                long runId = ps.qa.Id;
+                long runId = ps.Run.Id;
                 if (!this.dict.contents.ContainsKey(runId))
                 {
-                    SimulationClosures.SetMemorylessVarValue<T>(this, runId, new FSharpRef<Tuple<double, T>>(new Tuple<double, T>(ps.qb.StartTime, init)), null);
+                    SimulationClosures.SetMemorylessVarValue<T>(this, runId, new FSharpRef<Tuple<double, T>>(new Tuple<double, T>(ps.Specs.StartTime, init)), null);
                     SimulationClosures.MarkMemorylessVarFinalized<T>(this, runId, null);
-                    ps.qa.Finalizers.Add(FSharpFunc<Unit, Unit>.FromConverter(_ => { SimulationClosures.RemoveMemorylessVarEntries<T>(this, runId, null); return null; }));
+                    ps.Run.Finalizers.Add(FSharpFunc<Unit, Unit>.FromConverter(_ => { SimulationClosures.RemoveMemorylessVarEntries<T>(this, runId, null); return null; }));
                 }
                 return null;
             }));
@@ -89,7 +89,7 @@ namespace Torvatia.Aivika
 
         internal FSharpRef<Tuple<double, T>> find(Parameters ps)
         {
-            return this.dict.contents[ps.qa.Id];
+            return this.dict.contents[ps.Run.Id];
         }
 
         public Dynamics<T> Value
