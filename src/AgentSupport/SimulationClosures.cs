@@ -55,7 +55,7 @@ namespace AgentSupport {
         
         /// <summary>
         /// Stores the per-run list of waiting continuations. Entries are resumed in first-in,
-        /// first-out order by ResourceAcquireContinuation.
+        /// first-out order by ResourceReleaseContinuation.
         /// </summary>
         internal static void SetResourceQueue(Torvatia.Aivika.Resource @this, long runId, LinkedList<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>> queue, Microsoft.FSharp.Core.Unit unitVar0) {
             Torvatia.Aivika.Resource resource = @this;
@@ -634,7 +634,7 @@ namespace AgentSupport {
         }
         
         [System.Serializable()]
-        internal partial class ResourceAcquireContinuation : Microsoft.FSharp.Core.FSharpFunc<Torvatia.Aivika.Parameters, Microsoft.FSharp.Core.Unit> {
+        internal partial class ResourceReleaseContinuation : Microsoft.FSharp.Core.FSharpFunc<Torvatia.Aivika.Parameters, Microsoft.FSharp.Core.Unit> {
             
             [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
             public Torvatia.Aivika.Resource @this;
@@ -692,13 +692,13 @@ namespace AgentSupport {
         }
         
         [System.Serializable()]
-        internal class ResourceAcquireDynamics : Microsoft.FSharp.Core.FSharpFunc<Torvatia.Aivika.Dynamics<System.Tuple<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.FSharpFunc<System.Exception, Microsoft.FSharp.Core.Unit>>>, Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.Unit>> {
+        internal class ResourceReleaseDynamics : Microsoft.FSharp.Core.FSharpFunc<Torvatia.Aivika.Dynamics<System.Tuple<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.FSharpFunc<System.Exception, Microsoft.FSharp.Core.Unit>>>, Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.Unit>> {
             
             [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
             public Torvatia.Aivika.Resource @this;
             
             public override Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.Unit> Invoke(Torvatia.Aivika.Dynamics<System.Tuple<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.FSharpFunc<System.Exception, Microsoft.FSharp.Core.Unit>>> continuation) {
-                return new Dynamics<Microsoft.FSharp.Core.Unit>(new ResourceAcquireContinuation(this.@this, continuation));
+                return new Dynamics<Microsoft.FSharp.Core.Unit>(new ResourceReleaseContinuation(this.@this, continuation));
             }
         }
         

@@ -76,9 +76,9 @@ namespace AgentSupport {
             }
         }
 
-        internal partial class ResourceAcquireContinuation {
+        internal partial class ResourceReleaseContinuation {
 
-            internal ResourceAcquireContinuation(Resource resource, UnitCont continuation) {
+            internal ResourceReleaseContinuation(Resource resource, UnitCont continuation) {
                 this.@this = resource;
                 this.Continuation = continuation;
             }

@@ -39,7 +39,7 @@ namespace Torvatia.Aivika
 
         public DynamicsCont<Unit> Release
         {
-            get { return new DynamicsCont<Unit>(new SimulationClosures.ResourceAcquireDynamics { @this = this }); }
+            get { return new DynamicsCont<Unit>(new SimulationClosures.ResourceReleaseDynamics { @this = this }); }
         }
     }
 }
