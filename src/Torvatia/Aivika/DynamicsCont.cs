@@ -24,9 +24,9 @@ namespace Torvatia.Aivika
         /// Applies f to x, sending a throw there to econt; cont gets the result outside the
         /// protection, so that a throw inside cont is not routed twice.
         /// </summary>
-        public static c protectDC<a, b, c>(FSharpFunc<a, b> f, a x, FSharpFunc<b, c> cont, FSharpFunc<Exception, c> econt)
+        public static T2 protectDC<T0, T1, T2>(FSharpFunc<T0, T1> f, T0 x, FSharpFunc<T1, T2> cont, FSharpFunc<Exception, T2> econt)
         {
-            b y;
+            T1 y;
             try
             {
                 y = f.Invoke(x);

@@ -8,30 +8,30 @@ namespace Torvatia.Aivika
     public static class VarModule
     {
         [CompilationSourceName("decValue"), CompilationArgumentCounts(new int[] { 1, 1 })]
-        public static Dynamics<Unit> DecValue<a>(a b, Var<a> v)
+        public static Dynamics<Unit> DecValue<T0>(T0 amount, Var<T0> v)
         {
             // Delay defers everything until the Dynamics runs, so building the computation neither
             // reads nor writes the variable. Running it still throws NotSupportedException after
             // the read.
-            return DynamicsWorkflow.dynamics.Delay<Unit>(new ReadForDecrement<a>(b, v));
+            return DynamicsWorkflow.dynamics.Delay<Unit>(new ReadForDecrement<T0>(amount, v));
         }
 
         [CompilationSourceName("env")]
-        public static Env Env<a>(Var<a> v)
+        public static Env Env<T0>(Var<T0> v)
         {
             return v.e;
         }
 
         [CompilationSourceName("incValue"), CompilationArgumentCounts(new int[] { 1, 1 })]
-        public static Dynamics<Unit> IncValue<a>(a b, Var<a> v)
+        public static Dynamics<Unit> IncValue<T0>(T0 amount, Var<T0> v)
         {
             // Deferred like DecValue: the read, add and write happen each time the returned
             // computation runs, so a repeated run adds the amount again.
-            return DynamicsWorkflow.dynamics.Delay<Unit>(new ReadForIncrement<a>(b, v));
+            return DynamicsWorkflow.dynamics.Delay<Unit>(new ReadForIncrement<T0>(amount, v));
         }
 
         [CompilationSourceName("value")]
-        public static Dynamics<a> Value<a>(Var<a> v)
+        public static Dynamics<T0> Value<T0>(Var<T0> v)
         {
             // Returns the stored computation itself, so each run reads the value at that run's
             // point in time.
