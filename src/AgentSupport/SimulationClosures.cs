@@ -15,7 +15,6 @@ namespace AgentSupport {
         /// </summary>
         internal static void AddTimedEntry(Torvatia.Aivika.Env env, long runId, Torvatia.Aivika.PriorityQueue<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>> queue, double startTime, Microsoft.FSharp.Core.Unit unitVar0) {
             
-            Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Collections.FSharpMap<long, System.Tuple<Microsoft.FSharp.Core.FSharpRef<int>, Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Core.FSharpOption<double>>, Torvatia.Aivika.PriorityQueue<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>>>>> dictRef = env.dict;
             Microsoft.FSharp.Core.FSharpRef<int> callDepth = new Microsoft.FSharp.Core.FSharpRef<int>(0);
             Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Core.FSharpOption<double>> lastTime = new Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Core.FSharpOption<double>>(Microsoft.FSharp.Core.FSharpOption<double>.Some(startTime));
             System.Tuple<Microsoft.FSharp.Core.FSharpRef<int>, Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Core.FSharpOption<double>>, Torvatia.Aivika.PriorityQueue<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>>> entry = new System.Tuple<Microsoft.FSharp.Core.FSharpRef<int>, Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Core.FSharpOption<double>>, Torvatia.Aivika.PriorityQueue<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>>>(callDepth, lastTime, queue);
@@ -24,8 +23,8 @@ namespace AgentSupport {
             // under the ref's lock; otherwise one run's entry could be lost.
             // FSharpMap.Add replaces any existing entry for the same runId, so re-registering a
             // run resets its depth and last time.
-            lock (dictRef) {
-                dictRef.contents = env.dict.contents.Add(runId, entry);
+            lock (env.dict) {
+                env.dict.contents = env.dict.contents.Add(runId, entry);
             }
         }
         
@@ -42,14 +41,12 @@ namespace AgentSupport {
         /// <summary>
         /// Registers the resource for a run whose first request has just taken a unit.
         /// </summary>
-        internal static void ReserveResourceUnit(Torvatia.Aivika.Resource @this, int number, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
-            Torvatia.Aivika.Resource resource = @this;
-            Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Collections.FSharpMap<long, Microsoft.FSharp.Core.FSharpRef<int>>> dictRef = resource.dict;
+        internal static void ReserveResourceUnit(Torvatia.Aivika.Resource resource, int number, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             // The stored count is the number of free units after that first unit was taken. For
             // example, a capacity of 3 is stored as 2.
             Microsoft.FSharp.Core.FSharpRef<int> count = new Microsoft.FSharp.Core.FSharpRef<int>(number - 1);
-            lock (dictRef) {
-                dictRef.contents = resource.dict.contents.Add(runId, count);
+            lock (resource.dict) {
+                resource.dict.contents = resource.dict.contents.Add(runId, count);
             }
         }
         
@@ -57,8 +54,7 @@ namespace AgentSupport {
         /// Stores the per-run list of waiting continuations. Entries are resumed in first-in,
         /// first-out order by ResourceReleaseContinuation.
         /// </summary>
-        internal static void SetResourceQueue(Torvatia.Aivika.Resource @this, long runId, LinkedList<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>> queue, Microsoft.FSharp.Core.Unit unitVar0) {
-            Torvatia.Aivika.Resource resource = @this;
+        internal static void SetResourceQueue(Torvatia.Aivika.Resource resource, long runId, LinkedList<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>> queue, Microsoft.FSharp.Core.Unit unitVar0) {
             lock (resource.dictQueues) {
                 resource.dictQueues.contents = resource.dictQueues.contents.Add(runId, queue);
             }
@@ -67,8 +63,7 @@ namespace AgentSupport {
         /// <summary>
         /// Only the presence of the key matters here; the stored value is the unit value (null).
         /// </summary>
-        internal static void MarkProcessFinalized(Torvatia.Aivika.Process @this, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
-            Torvatia.Aivika.Process process = @this;
+        internal static void MarkProcessFinalized(Torvatia.Aivika.Process process, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             lock (process.dictFin) {
                 process.dictFin.contents = process.dictFin.contents.Add(runId, null);
             }
@@ -78,8 +73,7 @@ namespace AgentSupport {
         /// Clears both the pending-continuation entry and the finalization marker so that a later
         /// run with the same id starts clean.
         /// </summary>
-        internal static void RemoveProcessEntries(Torvatia.Aivika.Process @this, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
-            Torvatia.Aivika.Process process = @this;
+        internal static void RemoveProcessEntries(Torvatia.Aivika.Process process, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             lock (process.dict) {
                 process.dict.contents = process.dict.contents.Remove(runId);
             }
@@ -88,15 +82,13 @@ namespace AgentSupport {
             }
         }
         
-        internal static void SetProcessEntry(Torvatia.Aivika.Process @this, long runId, Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Core.FSharpOption<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>>> entry, Microsoft.FSharp.Core.Unit unitVar0) {
-            Torvatia.Aivika.Process process = @this;
+        internal static void SetProcessEntry(Torvatia.Aivika.Process process, long runId, Microsoft.FSharp.Core.FSharpRef<Microsoft.FSharp.Core.FSharpOption<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>>> entry, Microsoft.FSharp.Core.Unit unitVar0) {
             lock (process.dict) {
                 process.dict.contents = process.dict.contents.Add(runId, entry);
             }
         }
         
-        internal static void MarkResourceFinalized(Torvatia.Aivika.Resource @this, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
-            Torvatia.Aivika.Resource resource = @this;
+        internal static void MarkResourceFinalized(Torvatia.Aivika.Resource resource, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             lock (resource.dictFin) {
                 resource.dictFin.contents = resource.dictFin.contents.Add(runId, null);
             }
@@ -106,8 +98,7 @@ namespace AgentSupport {
         /// All three per-run maps are cleared together. Leaving one of them behind would let the
         /// count, the queue and the finalization marker disagree for a reused runId.
         /// </summary>
-        internal static void RemoveResourceEntries(Torvatia.Aivika.Resource @this, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
-            Torvatia.Aivika.Resource resource = @this;
+        internal static void RemoveResourceEntries(Torvatia.Aivika.Resource resource, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             lock (resource.dict) {
                 resource.dict.contents = resource.dict.contents.Remove(runId);
             }
@@ -119,15 +110,13 @@ namespace AgentSupport {
             }
         }
 
-        internal static void MarkVarFinalized<T>(Torvatia.Aivika.Var<T> @this, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
-            Torvatia.Aivika.Var<T> variable = @this;
+        internal static void MarkVarFinalized<T>(Torvatia.Aivika.Var<T> variable, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             lock (variable.dictFin) {
                 variable.dictFin.contents = variable.dictFin.contents.Add(runId, null);
             }
         }
 
-        internal static void RemoveVarEntries<T>(Torvatia.Aivika.Var<T> @this, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
-            Torvatia.Aivika.Var<T> variable = @this;
+        internal static void RemoveVarEntries<T>(Torvatia.Aivika.Var<T> variable, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             lock (variable.dict) {
                 variable.dict.contents = variable.dict.contents.Remove(runId);
             }
@@ -141,22 +130,19 @@ namespace AgentSupport {
         /// have the same length, and the times must stay in ascending order for the binary search
         /// in VarValueLookup.
         /// </summary>
-        internal static void SetVarHistory<T>(Torvatia.Aivika.Var<T> @this, long runId, System.Tuple<List<double>, List<T>> history, Microsoft.FSharp.Core.Unit unitVar0) {
-            Torvatia.Aivika.Var<T> variable = @this;
+        internal static void SetVarHistory<T>(Torvatia.Aivika.Var<T> variable, long runId, System.Tuple<List<double>, List<T>> history, Microsoft.FSharp.Core.Unit unitVar0) {
             lock (variable.dict) {
                 variable.dict.contents = variable.dict.contents.Add(runId, history);
             }
         }
         
-        internal static void MarkMemorylessVarFinalized<T>(Torvatia.Aivika.MemorylessVar<T> @this, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
-            Torvatia.Aivika.MemorylessVar<T> variable = @this;
+        internal static void MarkMemorylessVarFinalized<T>(Torvatia.Aivika.MemorylessVar<T> variable, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             lock (variable.dictFin) {
                 variable.dictFin.contents = variable.dictFin.contents.Add(runId, null);
             }
         }
         
-        internal static void RemoveMemorylessVarEntries<T>(Torvatia.Aivika.MemorylessVar<T> @this, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
-            Torvatia.Aivika.MemorylessVar<T> variable = @this;
+        internal static void RemoveMemorylessVarEntries<T>(Torvatia.Aivika.MemorylessVar<T> variable, long runId, Microsoft.FSharp.Core.Unit unitVar0) {
             lock (variable.dict) {
                 variable.dict.contents = variable.dict.contents.Remove(runId);
             }
@@ -169,8 +155,7 @@ namespace AgentSupport {
         /// The cell holds a single (time, value) pair that MemorylessVarSetValue overwrites in
         /// place.
         /// </summary>
-        internal static void SetMemorylessVarValue<T>(Torvatia.Aivika.MemorylessVar<T> @this, long runId, Microsoft.FSharp.Core.FSharpRef<System.Tuple<double, T>> value, Microsoft.FSharp.Core.Unit unitVar0) {
-            Torvatia.Aivika.MemorylessVar<T> variable = @this;
+        internal static void SetMemorylessVarValue<T>(Torvatia.Aivika.MemorylessVar<T> variable, long runId, Microsoft.FSharp.Core.FSharpRef<System.Tuple<double, T>> value, Microsoft.FSharp.Core.Unit unitVar0) {
             lock (variable.dict) {
                 variable.dict.contents = variable.dict.contents.Add(runId, value);
             }
@@ -335,8 +320,7 @@ namespace AgentSupport {
                     return cont.Item1.Invoke(null);
                 }
                 else {
-                    Microsoft.FSharp.Core.FSharpOption<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>> some = popped;
-                    Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>> resumed = some.Value;
+                    Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>> resumed = popped.Value;
                     // The caller's continuation is scheduled at the current time before the
                     // resumed process runs. The popped process therefore runs first, and the
                     // caller follows through the event queue at the same simulated time.
@@ -675,14 +659,11 @@ namespace AgentSupport {
                 else {
                     C.PrintFormatToStringThen<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>(new ThrowVariableNotRequested(), new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit, string, Microsoft.FSharp.Core.Unit>("The variable was not requested"));
                 }
-                Microsoft.FSharp.Core.FSharpOption<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>> nextValue = next.contents;
-                Microsoft.FSharp.Core.FSharpOption<Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>>> some;
                 Torvatia.Aivika.Dynamics<Microsoft.FSharp.Core.Unit> dispatch;
                 // The woken waiter is scheduled at the current time rather than invoked directly,
                 // so the releasing process continues first within this step.
-                if ((nextValue != null)) {
-                    some = nextValue;
-                    resumed = some.Value;
+                if ((next.contents != null)) {
+                    resumed = next.contents.Value;
                     dispatch = this.@this.e.DispatchD(SD.Time, resumed);
                     dispatch.Fun.Invoke(ps);
                 }
