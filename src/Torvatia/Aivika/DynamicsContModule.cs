@@ -18,9 +18,9 @@ namespace Torvatia.Aivika {
 				new Dynamics<Unit>(FSharpFunc<Parameters, Unit>.FromConverter((ps) => {
 					// The continuation pair is read at the same Parameters at which d is
 					// evaluated, so the value and its consumer always see the same point in time.
-					Tuple<FSharpFunc<T0, Unit>, FSharpFunc<Exception, Unit>> b = c.Fun.Invoke(ps);
-					FSharpFunc<Exception, Unit> e = b.Item2;
-					FSharpFunc<T0, Unit> f = b.Item1;
+					Tuple<FSharpFunc<T0, Unit>, FSharpFunc<Exception, Unit>> cont = c.Fun.Invoke(ps);
+					FSharpFunc<Exception, Unit> e = cont.Item2;
+					FSharpFunc<T0, Unit> f = cont.Item1;
 					// d is evaluated inside protectDC, which also receives the error continuation
 					// e, instead of being evaluated here before the call.
 					return DynamicsContBuilderImpl.protectDC<Unit, T0, Unit>(
@@ -42,11 +42,11 @@ namespace Torvatia.Aivika {
 			return m.f.Invoke(new Dynamics<Tuple<FSharpFunc<T0, Unit>, FSharpFunc<Exception, Unit>>>(FSharpFunc<Parameters, Tuple<FSharpFunc<T0, Unit>, FSharpFunc<Exception, Unit>>>.FromConverter((ps) => new Tuple<FSharpFunc<T0, Unit>, FSharpFunc<Exception, Unit>>(f, FSharpFunc<Exception, Unit>.FromConverter((e) => { throw e; })))));
 		}
 
-		public static DynamicsCont<T0> Eta<T0>(T0 b)
+		public static DynamicsCont<T0> Eta<T0>(T0 x)
 		{
-			// b is captured as given. Delay wraps the Return so it is only built when the result
+			// x is captured as given. Delay wraps the Return so it is only built when the result
 			// is run.
-			return DynamicsContWorkflow.dynamicscont.Delay<T0>(FSharpFunc<Unit, DynamicsCont<T0>>.FromConverter(_ => DynamicsContWorkflow.dynamicscont.Return<T0>(b)));
+			return DynamicsContWorkflow.dynamicscont.Delay<T0>(FSharpFunc<Unit, DynamicsCont<T0>>.FromConverter(_ => DynamicsContWorkflow.dynamicscont.Return<T0>(x)));
 		}
 
 		public static DynamicsCont<T0> Mu<T0>(DynamicsCont<DynamicsCont<T0>> mm)
